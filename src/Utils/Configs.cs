@@ -55,9 +55,9 @@ namespace TelneRio.Utils
         public static void LoadConfig()
         {
             Configs._configDict = new Dictionary<string, string>();
-            // CodeBase is a file URI, and GetDirectoryName leaves a "file:\" prefix that is
-            // stripped here.
-            string configFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase), Configs.CONFIG_FILE_NAME).Replace(@"file:\","");
+            // CodeBase is a file URI, and GetDirectoryName leaves a "file:\" prefix (Windows) or a
+            // "file:" prefix (Mono) that is stripped here.
+            string configFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase), Configs.CONFIG_FILE_NAME).Replace(@"file:\","").Replace("file:","");
 
             if (!File.Exists(configFile))
             {
@@ -84,9 +84,8 @@ namespace TelneRio.Utils
                     
                     if (key_pair.Length < 2)
                     {
-                        // lineIndex is zero-based.
                         throw new ConfigurationException(String.Format("Configuration file format is incorrect on line {0}: '{1}'",
-                             lineIndex, configFileLines[lineIndex]));                        
+                             lineIndex + 1, configFileLines[lineIndex]));                        
                     }
 
                     // Only the first '=' separates the key, so "Args=--a=1" gives value "--a=1".
