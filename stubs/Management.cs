@@ -139,7 +139,7 @@ namespace System.Management
                 process = Process.GetProcessById(processId);
                 name = process.ProcessName;
             }
-            catch (ArgumentException) { } // already gone
+            catch (Exception) { } // already gone
 
             new Thread(() =>
             {
