@@ -27,6 +27,9 @@ namespace TelneRio.Utils
         private readonly string LogFileName;
         public readonly string LogFileFullPath;
         private readonly bool WriteTimestamps;
+        // Writes come from several threads (stdout and stderr of the program, the WMI event), and
+        // a second AppendAllText on an open file fails, which would drop the line.
+        private readonly object WriteLock = new object();
 
         internal Logger(string logDir, string componentName, bool timeStamps = true)
         {
@@ -50,6 +53,7 @@ namespace TelneRio.Utils
 
         internal void WriteToLog(string message)
         {
+            lock (WriteLock)
             try {
                 if (WriteTimestamps)
                 {
@@ -64,6 +68,7 @@ namespace TelneRio.Utils
 
         internal void WriteToLog(Exception exception)
         {
+            lock (WriteLock)
             try
             {
                 // This overload always writes a timestamp, even on a logger created without
