@@ -56,6 +56,7 @@ namespace TelneRio.Tests
             {
                 service.Start();
                 service.WaitForLog("Missing application files, cannot start service.");
+                Thread.Sleep(1000);
                 Assert.False(service.Host.HasExited);
                 service.Stop();
                 service.WaitForLog("Service stopped.");
@@ -68,6 +69,7 @@ namespace TelneRio.Tests
             using (var service = new ServiceFolder("/bin/sh", "-c \"echo to-stdout; echo to-stderr >&2; exec sleep 600\""))
             {
                 service.Start("FENBENO_DEBUG_App");
+                service.WaitForLog("Service started.");
                 var debugLog = service.Path("logs/App_debug.log");
                 service.WaitFor(() => File.Exists(debugLog) && File.ReadAllLines(debugLog).Contains("to-stderr") && File.ReadAllLines(debugLog).Contains("to-stdout"));
                 service.Stop();
