@@ -131,7 +131,6 @@ namespace System.Management
 
         public void Start()
         {
-            stopped = false;
             Process process = null;
             var name = "";
             try

@@ -71,7 +71,7 @@ namespace TelneRio.Tests
                 service.Start("FENBENO_DEBUG_App");
                 service.WaitForLog("Service started.");
                 var debugLog = service.Path("logs/App_debug.log");
-                service.WaitFor(() => File.Exists(debugLog) && File.ReadAllLines(debugLog).Contains("to-stderr") && File.ReadAllLines(debugLog).Contains("to-stdout"));
+                service.WaitFor(() => File.Exists(debugLog) && new[] { "to-stdout", "to-stderr" }.All(File.ReadAllLines(debugLog).Contains));
                 service.Stop();
             }
         }
