@@ -80,7 +80,7 @@ namespace TelneRio
             try {
                 logger.WriteToLog("Initializing service..");
 
-                // Set only here, so the daily reset below is measured from service start.
+                // Set here and at each daily reset below, so a day is measured from the later of them.
                 ResetCouter = DateTime.Now;
                 
                 if (debugLogging)
@@ -350,6 +350,7 @@ namespace TelneRio
             if (DateTime.Compare(ResetCouter, DateTime.Now.AddDays(-1)) < 0)
             {
                 retriesCount = 0;
+                ResetCouter = DateTime.Now;
                 logger.WriteToLog("Resetting retry attempts counter - more than 1 day passed.");
             }
             else if (mainProcess.ExitCode == RESET_EXIT_CODE)

@@ -50,6 +50,32 @@ namespace TelneRio.Tests
         }
 
         [Fact]
+        public void DailyResetCountsTheDayFromItself()
+        {
+            // The clock starts two days back, then jumps to now: the first exit resets the count,
+            // and a second exit the same day finds the limit of 1 reached.
+            using (var service = new ServiceFolder("/bin/sh", "-c \"echo $$ > pid; exec sleep 600\"", "RetriesCountOnFailure=1"))
+            {
+                var clock = service.Path("clock");
+                File.WriteAllText(clock, "-2d");
+                service.Start("LD_PRELOAD=/usr/lib/x86_64-linux-gnu/faketime/libfaketime.so.1", "FAKETIME_TIMESTAMP_FILE=" + clock, "FAKETIME_NO_CACHE=1", "DONT_FAKE_MONOTONIC=1");
+                service.WaitForLog("Service started.");
+                File.WriteAllText(clock, "+0");
+                Action killProgram = () =>
+                {
+                    var pid = int.Parse(service.WaitForFile("app/pid"));
+                    File.Delete(service.Path("app/pid"));
+                    Process.GetProcessById(pid).Kill();
+                };
+                killProgram();
+                service.WaitForLog("Resetting retry attempts counter - more than 1 day passed.");
+                killProgram();
+                Assert.True(service.Host.WaitForExit(10000));
+                Assert.Equal(1, service.Host.ExitCode);
+            }
+        }
+
+        [Fact]
         public void StaysUpWhenProgramFilesAreMissing()
         {
             using (var service = new ServiceFolder(null, ""))
@@ -68,7 +94,7 @@ namespace TelneRio.Tests
         {
             using (var service = new ServiceFolder("/bin/sh", "-c \"echo to-stdout; echo to-stderr >&2; exec sleep 600\""))
             {
-                service.Start("FENBENO_DEBUG_App");
+                service.Start("FENBENO_DEBUG_App=1");
                 service.WaitForLog("Service started.");
                 var debugLog = service.Path("logs/App_debug.log");
                 service.WaitFor(() => File.Exists(debugLog) && new[] { "to-stdout", "to-stderr" }.All(File.ReadAllLines(debugLog).Contains));
@@ -124,10 +150,11 @@ namespace TelneRio.Tests
             return System.IO.Path.Combine(root, relative);
         }
 
-        public void Start(string debugVariable = null)
+        /// <param name="environment">NAME=value settings for the service's environment.</param>
+        public void Start(params string[] environment)
         {
             var start = new ProcessStartInfo("mono-service", string.Format("--no-daemon -l:{0} -d:{1} {2}", Path("lock"), root, Path("TelneRio.exe"))) { UseShellExecute = false };
-            if (debugVariable != null) start.EnvironmentVariables[debugVariable] = "1";
+            foreach (var setting in environment) start.EnvironmentVariables[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
             Host = Process.Start(start);
         }
 
