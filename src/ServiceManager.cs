@@ -162,6 +162,7 @@ namespace TelneRio
             // Set for every launch, whatever the program is.
             startinfo.EnvironmentVariables["NODE_ENV"] = "production";
 
+            if (mainProcess != null) { mainProcess.Dispose(); }
             mainProcess = Process.Start(startinfo);
 
             if (debugLogging)
@@ -233,6 +234,7 @@ namespace TelneRio
             if (processStopEvent != null)
             {
                 processStopEvent.Stop();
+                processStopEvent.Dispose();
                 processStopEvent = null;
             }
         }
@@ -301,6 +303,8 @@ namespace TelneRio
             {
                 ids.Add(id);
             }
+            moc.Dispose();
+            searcher.Dispose();
         }
 
         List<int> getProcessesByPath(String path)
@@ -319,6 +323,8 @@ namespace TelneRio
                         ids.Add(Convert.ToInt32(mo["ProcessID"]));
                     }
                 }
+                moc.Dispose();
+                searcher.Dispose();
             } catch(Exception e)
             {
                 // On failure the caller gets whatever was collected so far, possibly an empty
@@ -343,6 +349,7 @@ namespace TelneRio
             if (processStopEvent != null)
             {
                 processStopEvent.Stop();
+                processStopEvent.Dispose();
                 processStopEvent = null;
             }
 

@@ -37,7 +37,13 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject { }
 
-    public class ManagementObjectCollection : List<ManagementObject> { }
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+            Clear();
+        }
+    }
 
     /// <summary>
     /// "SELECT * FROM class WHERE property = number" or "... property LIKE 'WQL string'", where
@@ -75,7 +81,7 @@ namespace System.Management
     }
 
     /// <summary>Win32_Process: the live processes, with ProcessID, ParentProcessID and ExecutablePath.</summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : ComponentModel.Component
     {
         readonly WqlQuery query;
 
@@ -113,7 +119,7 @@ namespace System.Management
     }
 
     /// <summary>Win32_ProcessStopTrace for one ProcessID: raises EventArrived once, on its own thread, when that process has exited.</summary>
-    public class ManagementEventWatcher
+    public class ManagementEventWatcher : ComponentModel.Component
     {
         readonly int processId;
         volatile bool stopped;
