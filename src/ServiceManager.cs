@@ -27,7 +27,7 @@ namespace TelneRio
         Process mainProcess = null;
 
         Int32 retriesCount = 0;
-        DateTime ResetCouter;
+        DateTime counterResetTime;
 
         Logger logger;
 
@@ -81,7 +81,7 @@ namespace TelneRio
                 logger.WriteToLog("Initializing service..");
 
                 // Set here and at each daily reset below, so a day is measured from the later of them.
-                ResetCouter = DateTime.Now;
+                counterResetTime = DateTime.Now;
                 
                 if (debugLogging)
                 {
@@ -354,10 +354,10 @@ namespace TelneRio
             }
 
             //If the process runs for more than one day, reset the counter
-            if (DateTime.Compare(ResetCouter, DateTime.Now.AddDays(-1)) < 0)
+            if (DateTime.Compare(counterResetTime, DateTime.Now.AddDays(-1)) < 0)
             {
                 retriesCount = 0;
-                ResetCouter = DateTime.Now;
+                counterResetTime = DateTime.Now;
                 logger.WriteToLog("Resetting retry attempts counter - more than 1 day passed.");
             }
             else if (mainProcess.ExitCode == RESET_EXIT_CODE)
