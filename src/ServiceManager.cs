@@ -143,8 +143,7 @@ namespace TelneRio
                 )
             );
 
-            var startinfo = new ProcessStartInfo(ProcessExecutable,
-                                        String.Format("{0}", ProcessArguments))
+            var startinfo = new ProcessStartInfo(ProcessExecutable, ProcessArguments)
             {
                 WorkingDirectory = ProcessWorkingDir,
                 CreateNoWindow = true,
@@ -198,7 +197,7 @@ namespace TelneRio
                 {
                     try
                     {
-                        logger.WriteToLog(string.Format("Stopping '{0}' process with ID: {1}", Path.GetFileNameWithoutExtension(ProcessExecutable), id.ToString()));
+                        logger.WriteToLog(string.Format("Stopping '{0}' process with ID: {1}", Path.GetFileNameWithoutExtension(ProcessExecutable), id));
                         var process = Process.GetProcessById(id);
                         process.Kill();
                         // Waits at most 10 s per process. A timeout is only logged.
@@ -223,7 +222,7 @@ namespace TelneRio
             // one PID.
             processStopEvent = new ManagementEventWatcher(
                         String.Format("SELECT * FROM Win32_ProcessStopTrace where ProcessID = {0}"
-                                , mainProcess.Id.ToString()));
+                                , mainProcess.Id));
             processStopEvent.EventArrived += new EventArrivedEventHandler(ProcessStopEvent_EventArrived);
             processStopEvent.Start();
             logger.WriteToLog("Done initializing process watchdog ..");
@@ -252,7 +251,7 @@ namespace TelneRio
                 };
                 var taskkill_process = Process.Start(startinfo);
                 taskkill_process.WaitForExit();
-                success = taskkill_process.ExitCode != 0 ? false : true;
+                success = taskkill_process.ExitCode == 0;
             }
             catch (Exception e)
             {

@@ -33,7 +33,7 @@ namespace TelneRio.Utils
 
         internal Logger(string logDir, string componentName, bool timeStamps = true)
         {
-            LogDirectoryPath = Path.Combine(new string[] { logDir });
+            LogDirectoryPath = logDir;
             LogFileName = componentName;
             WriteTimestamps = timeStamps;
 
