@@ -341,8 +341,6 @@ namespace TelneRio
         void ProcessStopEvent_EventArrived(object sender, EventArrivedEventArgs e)
         {
             logger.WriteToLog("Main process has stopped.");
-            String processName = e.NewEvent.Properties["ProcessName"].Value.ToString();
-            String processId = Convert.ToInt32(e.NewEvent.Properties["ProcessID"].Value).ToString();
 
             // The watcher is one-shot per PID. A new one is created for each restart.
             if (processStopEvent != null)

@@ -12,25 +12,17 @@ namespace System.Management
 {
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
-    public class EventArrivedEventArgs : EventArgs
-    {
-        public ManagementBaseObject NewEvent { get; internal set; }
-    }
-
-    public class PropertyData
-    {
-        public object Value { get; internal set; }
-    }
+    public class EventArrivedEventArgs : EventArgs { }
 
     public class ManagementBaseObject
     {
-        public Dictionary<string, PropertyData> Properties { get; } = new Dictionary<string, PropertyData>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-        public object this[string propertyName] { get { return Properties[propertyName].Value; } }
+        public object this[string propertyName] { get { return properties[propertyName]; } }
 
         internal ManagementBaseObject With(string propertyName, object value)
         {
-            Properties[propertyName] = new PropertyData { Value = value };
+            properties[propertyName] = value;
             return this;
         }
     }
@@ -138,11 +130,9 @@ namespace System.Management
         public void Start()
         {
             Process process = null;
-            var name = "";
             try
             {
                 process = Process.GetProcessById(processId);
-                name = process.ProcessName;
             }
             catch (Exception) { } // already gone
 
@@ -154,7 +144,7 @@ namespace System.Management
                 }
                 if (!stopped && EventArrived != null)
                 {
-                    EventArrived(this, new EventArrivedEventArgs { NewEvent = new ManagementBaseObject().With("ProcessName", name).With("ProcessID", processId) });
+                    EventArrived(this, new EventArrivedEventArgs());
                 }
             }) { IsBackground = true }.Start();
         }
