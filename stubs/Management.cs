@@ -14,20 +14,18 @@ namespace System.Management
 
     public class EventArrivedEventArgs : EventArgs { }
 
-    public class ManagementBaseObject
+    public class ManagementObject
     {
         readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         public object this[string propertyName] { get { return properties[propertyName]; } }
 
-        internal ManagementBaseObject With(string propertyName, object value)
+        internal ManagementObject With(string propertyName, object value)
         {
             properties[propertyName] = value;
             return this;
         }
     }
-
-    public class ManagementObject : ManagementBaseObject { }
 
     public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
